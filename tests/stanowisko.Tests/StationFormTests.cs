@@ -60,6 +60,8 @@ namespace stanowisko.Tests
             {
                 _process = Process.Start("mono", "\"" + Path.Combine(Dir, "stanowisko.exe") + "\" " + string.Join(" ", args));
                 Window = Run("xdotool", "search --sync --name \"Stanowisko 1\"").Split('\n')[0];
+                if (Window == "")
+                    Dispose();
                 Assert.NotEqual("", Window);
                 Run("xdotool", "sleep 1");
             }
