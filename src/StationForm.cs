@@ -154,11 +154,11 @@ namespace stanowisko
             // HKLM has its own WOW6432Node key on 64-bit.
             if (Environment.Is64BitOperatingSystem && Environment.Is64BitProcess)
             {
-                _regPath = @"SOFTWARE\CairoSoftData\Putty\Sessions\";
+                _regPath = @"SOFTWARE\WOW6432Node\CairoSoftData\Putty\Sessions\";
             }
             else
             {
-                _regPath = @"SOFTWARE\WOW6432Node\CairoSoftData\Putty\Sessions\";
+                _regPath = @"SOFTWARE\CairoSoftData\Putty\Sessions\";
             }
 
             // Retrieve and display current setting
@@ -210,14 +210,17 @@ namespace stanowisko
         {
             bool result = false;
             string keyPath = _regPath + _sessionId + "_" + sufixSize;
-            // Opening the key writable requires write access to HKLM. A null result here means the
-            // key does not exist, which is reported separately from access errors.
-            RegistryKey rk = Registry.LocalMachine.OpenSubKey(keyPath, true);
+            // A null result here means the key does not exist, which is reported separately from
+            // access errors. Opening the key writable requires write access to HKLM, so that is done
+            // inside the try, where a denied access is reported.
+            RegistryKey rk = Registry.LocalMachine.OpenSubKey(keyPath);
 
             if (rk != null)
             {
                 try
                 {
+                    rk.Close();
+                    rk = Registry.LocalMachine.OpenSubKey(keyPath, true);
                     rk.SetValue("TerminalType", "fslinux" + stationId, RegistryValueKind.String);
                     rk.SetValue("Printer", printerComboBox.SelectedItem, RegistryValueKind.String);
                     rk.Close();

@@ -16,7 +16,7 @@ done
 
 export MONO_REGISTRY_PATH=$(mktemp -d)
 for key in demo_80 demo_128; do
-    dir="$MONO_REGISTRY_PATH/LocalMachine/software/cairosoftdata/putty/sessions/$key"
+    dir="$MONO_REGISTRY_PATH/LocalMachine/software/wow6432node/cairosoftdata/putty/sessions/$key"
     mkdir -p "$dir"
     echo '<values><value name="TerminalType" type="string">fslinux042</value><value name="Printer" type="string">Drukarka2</value></values>' > "$dir/values.xml"
 done

@@ -14,7 +14,7 @@ namespace stanowisko.Tests
     /// </summary>
     public class StationFormTests
     {
-        private const string Sessions = @"SOFTWARE\CairoSoftData\Putty\Sessions\";
+        private const string Sessions = @"SOFTWARE\WOW6432Node\CairoSoftData\Putty\Sessions\";
         private static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
 
         // Points on the window that xdotool finds, as Mono lays the form out under Xvfb.
