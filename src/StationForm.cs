@@ -182,7 +182,7 @@ namespace stanowisko
         /// Returns an empty string when there is no session ID, the key is missing, or the value is
         /// absent. Callers treat all three the same way.
         /// </summary>
-        private string GetSessionValue(string key, string sufixSize)
+        private string GetSessionValue(string key, string sizeSuffix)
         {
             string value = "";
 
@@ -193,7 +193,7 @@ namespace stanowisko
 
             // Each session variant has its own key, named as the session ID plus a size suffix.
             // For example, session "abc" with suffix "80" opens "...Sessions\abc_80".
-            string keyPath = _regPath + _sessionId + "_" + sufixSize;
+            string keyPath = _regPath + _sessionId + "_" + sizeSuffix;
             RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(keyPath);
             if (registryKey != null)
             {
@@ -206,10 +206,10 @@ namespace stanowisko
             return value;
         }
 
-        private bool SetSession(string stationId, string sufixSize)
+        private bool SetSession(string stationId, string sizeSuffix)
         {
             bool result = false;
-            string keyPath = _regPath + _sessionId + "_" + sufixSize;
+            string keyPath = _regPath + _sessionId + "_" + sizeSuffix;
             // A null result here means the key does not exist, which is reported separately from
             // access errors. Opening the key writable requires write access to HKLM, so that is done
             // inside the try, where a denied access is reported.
@@ -246,7 +246,7 @@ namespace stanowisko
             }
             else
             {
-                MessageBox.Show("Wystąpił błąd: brak kluczy sesji " + sufixSize + " w rejestrze." + Environment.NewLine + "(Skontaktuj się z administratorem systemu)");
+                MessageBox.Show("Wystąpił błąd: brak kluczy sesji " + sizeSuffix + " w rejestrze." + Environment.NewLine + "(Skontaktuj się z administratorem systemu)");
             }
 
             return result;
